@@ -87,7 +87,7 @@ namespace Welsavel.CommonLogger
                             {
                                 Login = username,
                                 Password = password
-                            }, outputTemplate: template), 10000, false);
+                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(template)), 10000, false);
 
                     else if (!isAsync)
                         logger.WriteTo.GrafanaLoki(
@@ -96,7 +96,7 @@ namespace Welsavel.CommonLogger
                             {
                                 Login = username,
                                 Password = password
-                            }, outputTemplate: template);
+                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(template));
                 });
             });
 
@@ -181,10 +181,10 @@ namespace Welsavel.CommonLogger
                         {
                             if (headers == null || headers.Count == 0)
                             {
-                                opt.Http(uri, 1000);
+                                opt.Http(uri, queueLimitBytes: null, logEventsInBatchLimit: 1000);
                                 return;
                             }
-                            opt.Http(uri, 1000, httpClient: new HttpClientWithApiKey(headers));
+                            opt.Http(uri, queueLimitBytes: null, logEventsInBatchLimit: 1000, httpClient: new HttpClientWithApiKey(headers));
                         });
                     }
 
@@ -192,10 +192,10 @@ namespace Welsavel.CommonLogger
                     {
                         if (headers == null || headers.Count == 0)
                         {
-                            logger.WriteTo.Http(uri, 1000);
+                            logger.WriteTo.Http(uri, queueLimitBytes: null, logEventsInBatchLimit: 1000);
                             return;
                         }
-                        logger.WriteTo.Http(uri, 1000, httpClient: new HttpClientWithApiKey(headers));
+                        logger.WriteTo.Http(uri, queueLimitBytes: null, logEventsInBatchLimit: 1000, httpClient: new HttpClientWithApiKey(headers));
                     }
 
                 });
