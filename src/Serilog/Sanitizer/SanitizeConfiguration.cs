@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Serilog.Events;
 
@@ -55,7 +54,7 @@ namespace Serilog.Sanitizer
 
         public LoggerConfiguration Build()
         {
-            return _configuration.Enrich.With(new SanitizeEnricher(_rules.ToList(), _ignored.ToList()));
+            return _configuration.Enrich.With(new SanitizeEnricher(_rules, _ignored));
         }
     }
 

@@ -27,7 +27,9 @@ namespace Serilog.Sanitizer
         {
             foreach (var property in logEvent.Properties.ToList())
             {
-                logEvent.AddOrUpdateProperty(new LogEventProperty(property.Key, Sanitize(property.Key, property.Value)));
+                var value = Sanitize(property.Key, property.Value);
+                if (!ReferenceEquals(value, property.Value))
+                    logEvent.AddOrUpdateProperty(new LogEventProperty(property.Key, value));
             }
         }
 
