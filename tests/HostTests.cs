@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Welsavel.CommonLogger.Tests;
@@ -47,15 +48,18 @@ public class HostTests
         return request;
     }
 
-    [Fact]
-    public async Task Web_host_logs_requests_with_the_client_address()
+    [Theory]
+    [InlineData("127.0.0.1", "127.0.0.1")]
+    [InlineData("[::1]", "::1")]
+    public async Task Web_host_logs_requests_with_the_client_address(string host, string address)
     {
         var directory = TestLog.NewDirectory();
-        var lines = await Serve(new HostBuilder(), directory, web => web
+        var lines = await Serve(new HostBuilder(), directory, web => web.UseUrls($"http://{host}:0")
             .UseWelsavelLogger(options => options.AddFileLogger(Path.Combine(directory, "app.log"), false))
             .Configure(app => App(app, a => a.UseWelsavelRequestLogging())), Get("/web"));
 
-        Assert.Matches(@"INF\] \S+ Production \S+ 127\.0\.0\.1 [0-9a-f-]{36} HTTP GET /web 127\.0\.0\.1:\d+ responded 200", string.Join("\n", lines));
+        address = Regex.Escape(address);
+        Assert.Matches($@"INF\] \S+ Production \S+ {address} [0-9a-f-]{{36}} HTTP GET /web {address}:\d+ responded 200", string.Join("\n", lines));
     }
 
     [Fact]

@@ -110,13 +110,15 @@ public class LoggerTests
         }).Build();
         var logger = WelsavelLogFactory.CreateLogger(options => options.ReadFromConfig(configuration));
 
-        foreach (var who in new[] { "ann", "bot7", "zed" })
+        foreach (var who in new[] { "ann", "bot7", "zed", null })
             logger.Warning("Warned {Who}", who);
+        logger.Warning("Warned {@Who}", new { Name = "bot8" });
         logger.Information("Informed {Who}", "ann");
         logger.ForContext(Serilog.Core.Constants.SourceContextPropertyName, "Microsoft.Hosting").Warning("Warned {Who}", "ms");
 
         var lines = TestLog.Read(directory).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
-        Assert.Matches(@"\] core .* Warned ann$", Assert.Single(lines));
+        Assert.Collection(lines, line => Assert.Matches(@"\] core .* Warned ann$", line),
+            line => Assert.EndsWith("Warned null", line), line => Assert.Contains("Warned {", line));
     }
 
     [Fact]

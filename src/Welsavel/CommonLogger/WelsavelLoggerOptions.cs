@@ -87,7 +87,7 @@ namespace Welsavel.CommonLogger
                             {
                                 Login = username,
                                 Password = password
-                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(template)), 10000, false);
+                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(cutomizeTemplate ?? template)), 10000, false);
 
                     else if (!isAsync)
                         logger.WriteTo.GrafanaLoki(
@@ -96,7 +96,7 @@ namespace Welsavel.CommonLogger
                             {
                                 Login = username,
                                 Password = password
-                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(template));
+                            }, textFormatter: new Serilog.Formatting.Display.MessageTemplateTextFormatter(cutomizeTemplate ?? template));
                 });
             });
 
@@ -265,7 +265,7 @@ namespace Welsavel.CommonLogger
 
             _builder.Add((conf, template) =>
             {
-                Serilog.Debugging.SelfLog.Enable(new StreamWriter(new FileStream(filePath.ParseEnvironmentVariable(), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1024, true)));
+                Serilog.Debugging.SelfLog.Enable(new StreamWriter(new FileStream(filePath.ParseEnvironmentVariable(), FileMode.Append, FileAccess.Write, FileShare.Read, 1024, true)));
 
             });
 
@@ -519,7 +519,7 @@ namespace Welsavel.CommonLogger
                 }
             if (conf.Exclude != null)
             {
-                ByExclude(@event => @event.Properties.Join(conf.Exclude, x => x.Key, x => x.Key, (a, b) => Regex.IsMatch(((Serilog.Events.ScalarValue)a.Value).Value.ToString(), b.Value)).Any(x => x));
+                ByExclude(@event => @event.Properties.Join(conf.Exclude, x => x.Key, x => x.Key, (a, b) => a.Value is Serilog.Events.ScalarValue { Value: not null } scalar && Regex.IsMatch(scalar.Value.ToString(), b.Value)).Any(x => x));
             }
             if(conf.Sanitize!=null)
             {

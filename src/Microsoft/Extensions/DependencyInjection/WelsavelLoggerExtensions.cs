@@ -61,7 +61,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 opt.MessageTemplate = template;
                 opt.EnrichDiagnosticContext = (diagnostic, http) =>
                 {
-                    diagnostic.Set("RemoteIP",http.Connection.RemoteIpAddress.MapToIPv4().ToString());
+                    diagnostic.Set("RemoteIP",http.Connection.RemoteIpAddress?.IsIPv4MappedToIPv6 == true ? http.Connection.RemoteIpAddress.MapToIPv4().ToString() : http.Connection.RemoteIpAddress?.ToString());
                     diagnostic.Set("RemotePort",http.Connection.RemotePort);
                     // The caller's enricher runs on every request, after RemoteIP and RemotePort
                     // have been set.
