@@ -4,7 +4,6 @@
  * commands) and records each inserted document under its database and collection. It keeps no
  * collections: listCollections finds none, and create, ping, endSessions and the rest answer ok.
  */
-using System.Net.Sockets;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 
@@ -21,56 +20,48 @@ public class MongoServer : Recorder
         return server;
     }
 
-    void Serve(TcpClient client)
+    void Serve(Stream stream, BinaryReader reader)
     {
-        using var stream = client.GetStream();
-        var reader = new BinaryReader(stream);
-        try
+        while (true)
         {
-            while (true)
+            int length = reader.ReadInt32(), requestId = reader.ReadInt32();
+            reader.ReadInt32();
+            int opCode = reader.ReadInt32();
+            var body = reader.ReadBytes(length - 16);
+            if (opCode == OpQuery)
             {
-                int length = reader.ReadInt32(), requestId = reader.ReadInt32();
-                reader.ReadInt32();
-                int opCode = reader.ReadInt32();
-                var body = reader.ReadBytes(length - 16);
-                if (opCode == OpQuery)
-                {
-                    // flags, full collection name, numberToSkip, numberToReturn, then the query.
-                    var query = Document(body, Array.IndexOf(body, (byte)0, 4) + 9);
-                    var reply = new MemoryStream();
-                    var writer = new BinaryWriter(reply);
-                    writer.Write(0);
-                    writer.Write(0L);
-                    writer.Write(0);
-                    writer.Write(1);
-                    writer.Write(Answer(query, null).ToBson());
-                    Send(stream, requestId, OpReply, reply.ToArray());
-                }
-                else if (opCode == OpMsg)
-                {
-                    int flags = BitConverter.ToInt32(body, 0);
-                    BsonDocument command = null;
-                    var documents = new List<BsonDocument>();
-                    for (int at = 4; at < body.Length - (flags & 1) * 4;)
-                    {
-                        if (body[at++] == 0)
-                        {
-                            command = Document(body, at);
-                            at += BitConverter.ToInt32(body, at);
-                            continue;
-                        }
-                        int end = at + BitConverter.ToInt32(body, at);
-                        for (at = Array.IndexOf(body, (byte)0, at + 4) + 1; at < end; at += BitConverter.ToInt32(body, at))
-                            documents.Add(Document(body, at));
-                    }
-                    var answer = Answer(command, documents);
-                    if ((flags & 2) == 0)
-                        Send(stream, requestId, OpMsg, new byte[5].Concat(answer.ToBson()).ToArray());
-                }
+                // flags, full collection name, numberToSkip, numberToReturn, then the query.
+                var query = Document(body, Array.IndexOf(body, (byte)0, 4) + 9);
+                var reply = new MemoryStream();
+                var writer = new BinaryWriter(reply);
+                writer.Write(0);
+                writer.Write(0L);
+                writer.Write(0);
+                writer.Write(1);
+                writer.Write(Answer(query, null).ToBson());
+                Send(stream, requestId, OpReply, reply.ToArray());
             }
-        }
-        catch (IOException)
-        {
+            else if (opCode == OpMsg)
+            {
+                int flags = BitConverter.ToInt32(body, 0);
+                BsonDocument command = null;
+                var documents = new List<BsonDocument>();
+                for (int at = 4; at < body.Length - (flags & 1) * 4;)
+                {
+                    if (body[at++] == 0)
+                    {
+                        command = Document(body, at);
+                        at += BitConverter.ToInt32(body, at);
+                        continue;
+                    }
+                    int end = at + BitConverter.ToInt32(body, at);
+                    for (at = Array.IndexOf(body, (byte)0, at + 4) + 1; at < end; at += BitConverter.ToInt32(body, at))
+                        documents.Add(Document(body, at));
+                }
+                var answer = Answer(command, documents);
+                if ((flags & 2) == 0)
+                    Send(stream, requestId, OpMsg, new byte[5].Concat(answer.ToBson()).ToArray());
+            }
         }
     }
 

@@ -1,7 +1,7 @@
 /*
  * Stand-in support, not a server of its own: what a stand-in receives is kept in Records and
  * printed, one line a record, such as "mongodb logs.events {...}". Listen serves each TCP client
- * of a loopback port on a task of its own.
+ * of a loopback port on a task of its own, until the client closes the connection.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -20,7 +20,7 @@ public abstract class Recorder
         Console.WriteLine(line);
     }
 
-    protected void Listen(int port, Action<TcpClient> serve)
+    protected void Listen(int port, Action<Stream, BinaryReader> serve)
     {
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
@@ -30,7 +30,18 @@ public abstract class Recorder
             while (true)
             {
                 var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(() => serve(client));
+                _ = Task.Run(() =>
+                {
+                    using var stream = client.GetStream();
+                    try
+                    {
+                        serve(stream, new BinaryReader(stream));
+                    }
+                    catch (IOException)
+                    {
+                        // The client closed the connection.
+                    }
+                });
             }
         });
     }
