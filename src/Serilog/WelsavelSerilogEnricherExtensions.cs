@@ -14,8 +14,7 @@ namespace Serilog
         {
             if (enrichmentConfiguration == null) 
                 throw new ArgumentNullException(nameof(enrichmentConfiguration));
-            var expressionEnrich=new ExpressionEnrich(key,value,provider);
-            return enrichmentConfiguration.With(expressionEnrich);
+            return enrichmentConfiguration.With(new ExpressionEnrich(key,value,provider));
         }
 
         /// <summary>
@@ -26,8 +25,7 @@ namespace Serilog
         {
             if (enrichmentConfiguration == null) 
                 throw new ArgumentNullException(nameof(enrichmentConfiguration));
-            var expressionEnrich=new ExpressionEnrich(key,value,provider);
-            return enrichmentConfiguration.With(expressionEnrich);
+            return enrichmentConfiguration.With(new ExpressionEnrich(key,value,provider));
         }
         
         
