@@ -3,7 +3,7 @@
  * UseWelsavelLogger overloads apply the shared base configuration, let the caller adjust a
  * WelsavelLoggerOptions wrapper over it, build those options, and register IHttpContextAccessor.
  * UseWelsavelRequestLogging installs Serilog's request logging middleware with a template that
- * also shows the caller's IPv4 address and port.
+ * also shows the caller's address and port.
  */
 using Welsavel.CommonLogger;
 using Microsoft.AspNetCore.Builder;
